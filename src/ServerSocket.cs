@@ -146,9 +146,10 @@ namespace ObraRix.Tcp
                 }
                 catch
                 {
-                    // Free the port if listener.Start or the thread start threw.
+                    // Free the port and clear active if listener.Start or the thread start threw.
                     try { listener.Stop(); }
                     catch { }
+                    active = false;
                     if (OnActive != null)
                         OnActive(this, false);
                 }
@@ -193,6 +194,7 @@ namespace ObraRix.Tcp
                 {
                     try { listener.Stop(); }
                     catch { }
+                    active = false;
                     if (OnActive != null)
                         OnActive(this, false);
                 }
@@ -318,10 +320,12 @@ namespace ObraRix.Tcp
 
                     #region 线程中访问新连接的Socket
 
-                    // Set immediately before Start; if another client were accepted before
-                    // ClientRun read it, both threads would get the newer socket.
+                    // Set immediately before Start; the next client is accepted only once
+                    // ClientRun has taken this one and cleared it.
                     NewSocket = newSocket;
                     thd.Start();
+                    while (NewSocket != null)
+                        Thread.Sleep(1);
 
                     #endregion
 
@@ -339,8 +343,8 @@ namespace ObraRix.Tcp
             active = false;
             try
             {
-                // Closes clients that are still listed; ClientRun removes each one when it ends.
-                foreach (Socket sock in socketList)
+                // Closes a copy of the list, since each ClientRun removes its socket when it ends.
+                foreach (Socket sock in socketList.ToArray())
                 {
                     try { sock.Close(); }
                     catch { }
@@ -363,9 +367,9 @@ namespace ObraRix.Tcp
 
                 #region 线程中访问新连接的Socket
 
-                    // Read at once so the next accept cannot change which socket this thread
-                    // serves.
+                    // Read at once and cleared, so Listen may accept the next client.
                     thisClientSocket = NewSocket;
+                    NewSocket = null;
 
                 #endregion
 

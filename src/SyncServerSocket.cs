@@ -122,9 +122,11 @@ namespace ObraRix.Tcp
                 }
                 catch
                 {
-                    // Stop the listener so a failed start does not keep the port bound.
+                    // Stop the listener so a failed start does not keep the port bound, and clear
+                    // active so a later Start listens.
                     try { listener.Stop(); }
                     catch { }
+                    active = false;
                     if (OnActive != null)
                         OnActive(this, false);
                 }
@@ -172,6 +174,7 @@ namespace ObraRix.Tcp
                 {
                     try { listener.Stop(); }
                     catch { }
+                    active = false;
                     if (OnActive != null)
                         OnActive(this, false);
                 }
