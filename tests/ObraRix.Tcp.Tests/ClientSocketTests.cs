@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Xunit;
@@ -11,9 +10,7 @@ namespace ObraRix.Tcp.Tests
         [Fact]
         public void ConnectSendAndReceiveOrReportAFailedConnect()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            TcpListener listener = Loopback.Listen(out int port);
             ClientSocket client = new ClientSocket();
             BlockingCollection<string> log = new BlockingCollection<string>();
             client.OnConnect += (cs, ok) => log.Add("connect " + ok);
@@ -42,9 +39,7 @@ namespace ObraRix.Tcp.Tests
         [Fact]
         public void DisconnectIsAnErrorOnlyWhenForcedOrDroppedByTheServer()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            TcpListener listener = Loopback.Listen(out int port);
             ClientSocket client = new ClientSocket();
             BlockingCollection<string> log = new BlockingCollection<string>();
             client.OnDisconnect += (cs, isErr) => log.Add("disconnect " + isErr);

@@ -11,14 +11,22 @@ namespace ObraRix.Tcp.Tests
     static class Loopback
     {
         /// <summary>
+        /// A plain listener on a free loopback port.
+        /// </summary>
+        public static TcpListener Listen(out int port)
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            port = ((IPEndPoint)l.LocalEndpoint).Port;
+            return l;
+        }
+
+        /// <summary>
         /// A port that is free on loopback right now.
         /// </summary>
         public static int FreePort()
         {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            Listen(out int port).Stop();
             return port;
         }
 

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Xunit;
@@ -72,9 +71,7 @@ namespace ObraRix.Tcp.Tests
             server.OnActive += (sr, ok) => log.Add("server " + ok);
             sync.OnActive += (sr, ok) => log.Add("sync " + ok);
             sync.OnConnect += (sr, s) => sr.RevHandle = new LogHandle(s, log);
-            int port = Loopback.FreePort();
-            TcpListener blocker = new TcpListener(IPAddress.Loopback, port);
-            blocker.Start();
+            TcpListener blocker = Loopback.Listen(out int port);
             server.Start(port, Encoding.UTF8);
             sync.Start(port, Encoding.UTF8);
             blocker.Stop();

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Xunit;
@@ -47,9 +46,7 @@ namespace ObraRix.Tcp.Tests
         [Fact]
         public void SyncClientHandsReceivingToItsHandleAndMarksHowItClosed()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            TcpListener listener = Loopback.Listen(out int port);
             SyncClientSocket client = new SyncClientSocket();
             BlockingCollection<string> log = new BlockingCollection<string>();
             client.OnConnect += (cs, ok) =>
