@@ -34,7 +34,6 @@ namespace ObraRix.Tcp.Tests
         {
             TcpClient c = new TcpClient();
             c.Connect(IPAddress.Loopback, port);
-            c.Client.ReceiveTimeout = 5000;
             return c;
         }
 
