@@ -262,6 +262,10 @@ namespace ObraRix.Tcp
                 // raises OnDeactive.
                 try { listener.Server.Close(); }
                 catch { }
+                // A Start right after Stop gets its own listener and client list, which the
+                // ending listen thread leaves alone.
+                listener = null;
+                socketList = new List<Socket>();
                 // Clearing autoRetRev turns off probe detection for the next Start.
                 autoRetRev = null;
                 autoRetSend = null;
@@ -306,16 +310,19 @@ namespace ObraRix.Tcp
 
         private void Listen()
         {
+            TcpListener lst = listener;
+            List<Socket> sockets = socketList;
             while (active)
             {
+                Socket newSocket = null;
                 try
                 {
-                    Socket newSocket = listener.AcceptSocket();
+                    newSocket = lst.AcceptSocket();
                     newSocket.SendBufferSize = bufSize;
                     newSocket.ReceiveBufferSize = bufSize;
                     // Each client thread gets a 256 KB stack instead of the default.
                     Thread thd = new Thread(ClientRun, 0x40000);    //设置线程堆栈大小为 256k
-                    socketList.Add(newSocket);
+                    lock (sockets) { sockets.Add(newSocket); }
                     thd.IsBackground = true;
 
                     #region 线程中访问新连接的Socket
@@ -336,22 +343,31 @@ namespace ObraRix.Tcp
                 }
                 catch
                 {
-                    // Any accept failure, including the one Stop causes, ends the server.
-                    break;
+                    // An accept failure, including the one Stop causes, ends the server; a failed
+                    // setup or OnConnect handler drops only its own client.
+                    if (newSocket == null)
+                        break;
+                    try { newSocket.Close(); }
+                    catch { }
                 }
             }
-            active = false;
+            // Only a run that Stop has not replaced clears active and the listener.
+            if (listener == lst)
+                active = false;
             try
             {
                 // Closes a copy of the list, since each ClientRun removes its socket when it ends.
-                foreach (Socket sock in socketList.ToArray())
+                Socket[] copy;
+                lock (sockets) { copy = sockets.ToArray(); }
+                foreach (Socket sock in copy)
                 {
                     try { sock.Close(); }
                     catch { }
                 }
             }
             catch { }
-            listener = null;
+            if (listener == lst)
+                listener = null;
             if (OnDeactive != null)
                 OnDeactive(this);
         }
@@ -434,7 +450,8 @@ namespace ObraRix.Tcp
             // OnDisconnect is raised for every ending, including when the server stops.
             if (OnDisconnect != null)
                 OnDisconnect(this, thisClientSocket);
-            socketList.Remove(thisClientSocket);
+            List<Socket> sockets = socketList;
+            lock (sockets) { sockets.Remove(thisClientSocket); }
         }
         #endregion
     }

@@ -83,6 +83,12 @@ namespace ObraRix.Tcp
                 encoding = null;
                 client = new TcpClient();
                 client.Connect(ht, pt);
+                // Stored before OnConnect, so a handler reads this connection's host and port.
+                host = ht;
+                port = pt;
+                // Applied to both socket buffers, as the servers do for each client.
+                client.Client.SendBufferSize = bufSize;
+                client.Client.ReceiveBufferSize = bufSize;
                 // OnConnect runs after the connection is made, so a handler can set RevHandle.
                 active = true;
                 if (OnConnect != null)
@@ -94,9 +100,6 @@ namespace ObraRix.Tcp
                 Thread thd = new Thread(revHandle.Receive);
                 thd.IsBackground = true;
                 thd.Start();
-                // Host and port are stored only once the receive thread has started.
-                host = ht;
-                port = pt;
             }
             catch
             {
@@ -118,7 +121,6 @@ namespace ObraRix.Tcp
         /// <param name="bSize">单次数据收发数据量</param>
         public void ConnectServer(string ht, int pt, int bSize)
         {
-            // The size is stored, but this class never applies it to the socket.
             bufSize = bSize;
             ConnectServer(ht, pt);
         }
@@ -135,6 +137,10 @@ namespace ObraRix.Tcp
                 encoding = e;
                 client = new TcpClient();
                 client.Connect(ht, pt);
+                host = ht;
+                port = pt;
+                client.Client.SendBufferSize = bufSize;
+                client.Client.ReceiveBufferSize = bufSize;
                 active = true;
                 if (OnConnect != null)
                     OnConnect(this, true);
@@ -143,8 +149,6 @@ namespace ObraRix.Tcp
                 Thread thd = new Thread(revHandle.Receive);
                 thd.IsBackground = true;
                 thd.Start();
-                host = ht;
-                port = pt;
             }
             catch
             {

@@ -206,6 +206,10 @@ namespace ObraRix.Tcp
                 active = false;
                 try { listener.Server.Close(); }
                 catch { }
+                // A Start right after Stop gets its own listener and client list, which the
+                // ending listen thread leaves alone.
+                listener = null;
+                socketList = new List<Socket>();
                 // The size goes back to the default so the next Start without a size does not
                 // reuse this one.
                 bufSize = 1024;
@@ -249,23 +253,30 @@ namespace ObraRix.Tcp
 
         private void Listen()
         {
+            TcpListener lst = listener;
+            List<Socket> sockets = socketList;
             while (active)
             {
+                Socket newSocket = null;
                 try
                 {
                     // Blocks until a client arrives, or throws after Stop closes the listener.
-                    Socket newSocket = listener.AcceptSocket();
+                    newSocket = lst.AcceptSocket();
                     // The same bufSize sets both socket buffers, e.g. 1024 bytes each by default.
                     newSocket.SendBufferSize = bufSize;
                     newSocket.ReceiveBufferSize = bufSize;
-                    socketList.Add(newSocket);
+                    // Sockets closed since the last accept leave the list.
+                    sockets.RemoveAll(sock => !sock.Connected);
+                    sockets.Add(newSocket);
                     // OnConnect runs first, so the handler can build a RevHandle for this socket.
                     if (OnConnect != null)
                         OnConnect(this, newSocket);
-                    // Accepting stops here until some code sets RevHandle, so each client needs a
-                    // new handle.
-                    while (RevHandle == null)
+                    // Accepting waits here until some code sets RevHandle, which each client needs
+                    // anew, or until Stop ends this run.
+                    while (RevHandle == null && listener == lst)
                         Thread.Sleep(10);
+                    if (listener != lst)
+                        break;
                     Thread thd = new Thread(new ThreadStart(revHandle.Receive));
                     // Cleared so the next client waits for a fresh handle and does not share this
                     // one's thread.
@@ -276,23 +287,30 @@ namespace ObraRix.Tcp
                 }
                 catch
                 {
-                    // Any accept error, including the one Stop causes, ends the loop.
-                    break;
+                    // An accept error, including the one Stop causes, ends the loop; a failed
+                    // setup or OnConnect handler drops only its own client and any handle set.
+                    if (newSocket == null)
+                        break;
+                    try { newSocket.Close(); }
+                    catch { }
+                    RevHandle = null;
                 }
             }
-            active = false;
+            // Only a run that Stop has not replaced clears active and the listener.
+            if (listener == lst)
+                active = false;
             try
             {
-                // Every socket ever accepted is closed here, since this class never removes any
-                // from socketList.
-                foreach (Socket sock in socketList)
+                // Every client of this run that is still in the list is closed here.
+                foreach (Socket sock in sockets)
                 {
                     try { sock.Close(); }
                     catch { }
                 }
             }
             catch { }
-            listener = null;
+            if (listener == lst)
+                listener = null;
             // OnDeactive runs on the listen thread after all clients are closed.
             if (OnDeactive != null)
                 OnDeactive(this);

@@ -1,8 +1,10 @@
+using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace ObraRix.Tcp.Tests
@@ -159,6 +161,49 @@ namespace ObraRix.Tcp.Tests
                 server.Stop();
                 foreach (TcpClient c in clients)
                     c?.Close();
+            }
+        }
+
+        [Fact]
+        public void AThrowingOnConnectDropsOnlyItsClientAndAStartRightAfterStopKeepsListening()
+        {
+            ServerSocket server = new ServerSocket();
+            BlockingCollection<string> log = new BlockingCollection<string>();
+            ManualResetEventSlim held = new ManualResetEventSlim();
+            server.OnActive += (sr, ok) => log.Add("active " + ok);
+            server.OnConnect += (sr, s) =>
+            {
+                log.Add("connect");
+                held.Wait(5000);
+                throw new InvalidOperationException("handler");
+            };
+            server.OnDeactive += sr => log.Add("deactive");
+            int port = Loopback.FreePort();
+            server.Start(port, Encoding.UTF8);
+            try
+            {
+                Assert.Equal("active True", Loopback.Next(log));
+                using TcpClient first = Loopback.Connect(port);
+                Assert.Equal("connect", Loopback.Next(log));
+                // The old listen thread is still in the handler when Stop and Start run.
+                server.Stop();
+                int next = Loopback.FreePort();
+                server.Start(next, Encoding.UTF8);
+                Assert.Equal("active True", Loopback.Next(log));
+                held.Set();
+                Assert.Equal("deactive", Loopback.Next(log));
+                Assert.True(Loopback.Closed(first.Client));
+                using TcpClient dropped = Loopback.Connect(next);
+                Assert.Equal("connect", Loopback.Next(log));
+                Assert.True(Loopback.Closed(dropped.Client));
+                using TcpClient kept = Loopback.Connect(next);
+                Assert.Equal("connect", Loopback.Next(log));
+                Assert.True(server.Active);
+            }
+            finally
+            {
+                held.Set();
+                server.Stop();
             }
         }
     }
