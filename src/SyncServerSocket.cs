@@ -277,7 +277,7 @@ namespace ObraRix.Tcp
                         Thread.Sleep(10);
                     if (listener != lst)
                         break;
-                    Thread thd = new Thread(new ThreadStart(revHandle.Receive));
+                    Thread thd = new Thread(revHandle.Receive);
                     // Cleared so the next client waits for a fresh handle and does not share this
                     // one's thread.
                     RevHandle = null;
