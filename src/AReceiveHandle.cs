@@ -11,8 +11,8 @@ namespace ObraRix.Tcp
         #region 数据
 
         /// <summary>
-        /// Holds the handle's own defaults; nothing shown copies the owner's buffer size, encoding
-        /// or socket into these fields.
+        /// Holds the handle's own defaults; the servers and clients copy nothing into these fields,
+        /// so a subclass sets its socket, and its buffer size and encoding where they differ.
         /// </summary>
         protected int bufSize = 1024;
         protected Encoding encoding = Encoding.Default;
